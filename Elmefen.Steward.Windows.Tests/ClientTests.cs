@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Elmefen.Steward.Windows.Properties;
@@ -85,6 +87,65 @@ namespace Elmefen.Steward.Windows.Tests
             _Client.Unplug(file);
             Assert.Equal("--", _Client.Call(f => _Client.Field<ToolStripStatusLabel>("TsslBattery").Text));
             Client.WaitFor(() => _Client.Count("/clearCurrentDev") > unregistered);
+        }
+
+        [Fact]
+        public void Device_PlugLoadsASerialDeviceWhoseFirstIdReadFailed()
+        {
+            File.WriteAllText(Path.Combine(XixSpe.Folder, "COM3.dev"), "");
+            Thread.Sleep(2500);
+            _Client.Unplug(_Client.Plug("COM3.dev", 20132001L));
+        }
+
+        [Fact]
+        public void Device_RegisterGivesUpOnAnAnswerThatIsNotJson()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint) free.LocalEndpoint).Port;
+            free.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(String.Format("http://*:{0}/", port));
+            listener.Start();
+            var registrations = 0;
+            ThreadPool.QueueUserWorkItem(_ =>
+                                             {
+                                                 try
+                                                 {
+                                                     while (true)
+                                                     {
+                                                         var context = listener.GetContext();
+                                                         if (context.Request.RawUrl.EndsWith("/registerDev"))
+                                                         {
+                                                             Interlocked.Increment(ref registrations);
+                                                         }
+                                                         var page = Encoding.UTF8.GetBytes("<html>Signed out</html>");
+                                                         context.Response.OutputStream.Write(page, 0, page.Length);
+                                                         context.Response.Close();
+                                                     }
+                                                 }
+                                                 catch (Exception)
+                                                 {
+                                                     // the listener stopped
+                                                 }
+                                             });
+            var proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
+            var file = Path.Combine(XixSpe.Folder, "HID1.dev");
+            try
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "samples", "HID1.dev"), file, true);
+                Client.WaitFor(() => registrations > 0);
+                Thread.Sleep(2000);
+                Assert.Equal(1, registrations);
+                Assert.False(Session.Pedometer.IsRegistered);
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+                listener.Stop();
+            }
+            _Client.Unplug(file);
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace Elmefen.Steward.Windows
             if (!IsHandleCreated)
                 return null;
             if (!IsDisposed)
-                BeginInvoke(method, args);
+                return BeginInvoke(method, args);
             return null;
         }
         public object TryInvoke(MethodInvoker method, params object[] args)

@@ -138,7 +138,6 @@ namespace Elmefen.Steward.Windows
                                                          {
                                                              continue;
                                                          }
-                                                         Session.Pedometer.Handle = device;
                                                          var message = new Message {LParam = device};
                                                          Invoke(new MethodInvoker(() => OnPedometerLoad(message)));
                                                      }
@@ -179,7 +178,7 @@ namespace Elmefen.Steward.Windows
                                                  }
                                                  byte[] bytes = Encoding.UTF8.GetBytes(sb.ToString());
                                                  sb = new StringBuilder();
-                                                 sb.AppendFormat("Content-Type : {0}", "application/x-www-form-urlencoded");
+                                                 sb.AppendFormat("Content-Type: {0}\r\n", "application/x-www-form-urlencoded");
                                                  this.TryBeginInvoke(delegate { BrswMain.Navigate(HttpDomainEx.Entrance, null, bytes, sb.ToString()); });
                                              });
             ThreadPool.QueueUserWorkItem(delegate(object _)
@@ -281,9 +280,9 @@ namespace Elmefen.Steward.Windows
                                                      this.TryBeginInvoke(delegate
                                                                         {
                                                                             _PedometerBackgroundRequested = true;
-                                                                            if (File.Exists("健康管家升级器.exe"))
+                                                                            if (File.Exists(Path.Combine(Application.StartupPath, "健康管家升级器.exe")))
                                                                             {
-                                                                                Process.Start("健康管家升级器.exe");
+                                                                                Process.Start(Path.Combine(Application.StartupPath, "健康管家升级器.exe"));
                                                                                 Application.Exit();
                                                                             }
                                                                             else
@@ -298,7 +297,7 @@ namespace Elmefen.Steward.Windows
                                                      Trace.WriteLine("     Application Upgrade : {0}{1}.", exception.Message, exception.StackTrace);
                                                  }
                                              });
-            ThreadPool.RegisterWaitForSingleObject(Session.SingleObject, (o, t) => Activate(), null, -1, false);
+            ThreadPool.RegisterWaitForSingleObject(Session.SingleObject, (o, t) => this.TryBeginInvoke(Activate), null, -1, false);
         }
 
         protected override void OnSizeChanged(EventArgs e)
@@ -1046,6 +1045,7 @@ namespace Elmefen.Steward.Windows
                                                      {
                                                          this.TryBeginInvoke(delegate { OnPedometerInvoke("OnPedometerRegisterError", "(163) 注册设备失败，请尝试重新插入设备"); });
                                                          Trace.WriteLine("    Pedometer Register : {0}{1}.", exception2.Message, exception2.StackTrace);
+                                                         break;
                                                      }
                                                  }
                                              });
