@@ -49,10 +49,7 @@ namespace Elmefen.Steward.Windows.Tests
         /// <summary>Starts a server stand-in that names the given latest version; returns its port.</summary>
         public Int32 StartServer(String version)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = FreePort();
             var server = Process.Start(new ProcessStartInfo("python3", String.Format("-u server.py {0} {1} 0 \"{2}\"", port, version, Path.Combine(Folder, "uploads")))
                                            {
                                                UseShellExecute = false,
@@ -67,6 +64,15 @@ namespace Elmefen.Steward.Windows.Tests
                             try { new TcpClient("127.0.0.1", port).Close(); return true; }
                             catch (SocketException) { return false; }
                         });
+            return port;
+        }
+
+        public static Int32 FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
             return port;
         }
 
@@ -100,9 +106,16 @@ namespace Elmefen.Steward.Windows.Tests
         /// <summary>Plugs a copy of a sample device from stubs/samples and waits until FrmMain has registered it.</summary>
         public String Plug(String sample, Int64 id)
         {
+            var file = Insert(sample);
+            WaitFor(() => Session.Pedometer.Id == id && Session.Pedometer.IsRegistered);
+            return file;
+        }
+
+        /// <summary>Copies a sample device from stubs/samples into the devices folder; returns its file.</summary>
+        public String Insert(String sample)
+        {
             var file = Path.Combine(XixSpe.Folder, sample);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "samples", sample), file, true);
-            WaitFor(() => Session.Pedometer.Id == id && Session.Pedometer.IsRegistered);
             return file;
         }
 

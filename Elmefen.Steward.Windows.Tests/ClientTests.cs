@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -100,10 +99,7 @@ namespace Elmefen.Steward.Windows.Tests
         [Fact]
         public void Device_RegisterGivesUpOnAnAnswerThatIsNotJson()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint) free.LocalEndpoint).Port;
-            free.Stop();
+            var port = Client.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add(String.Format("http://*:{0}/", port));
             listener.Start();
@@ -131,10 +127,10 @@ namespace Elmefen.Steward.Windows.Tests
                                              });
             var proxy = WebRequest.DefaultWebProxy;
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
-            var file = Path.Combine(XixSpe.Folder, "HID1.dev");
+            String file;
             try
             {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "samples", "HID1.dev"), file, true);
+                file = _Client.Insert("HID1.dev");
                 Client.WaitFor(() => registrations > 0);
                 Thread.Sleep(2000);
                 Assert.Equal(1, registrations);

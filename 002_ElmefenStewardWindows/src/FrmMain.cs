@@ -280,9 +280,10 @@ namespace Elmefen.Steward.Windows
                                                      this.TryBeginInvoke(delegate
                                                                         {
                                                                             _PedometerBackgroundRequested = true;
-                                                                            if (File.Exists(Path.Combine(Application.StartupPath, "健康管家升级器.exe")))
+                                                                            string upgrader = Path.Combine(Application.StartupPath, "健康管家升级器.exe");
+                                                                            if (File.Exists(upgrader))
                                                                             {
-                                                                                Process.Start(Path.Combine(Application.StartupPath, "健康管家升级器.exe"));
+                                                                                Process.Start(upgrader);
                                                                                 Application.Exit();
                                                                             }
                                                                             else
