@@ -183,14 +183,11 @@ namespace Elmefen.Steward.Windows
                                              });
             ThreadPool.QueueUserWorkItem(delegate(object _)
                                              {
-                                                 MethodInvoker method = null;
                                                  while (true)
                                                  {
                                                      try
                                                      {
-                                                         if (method == null)
-                                                             method = () => OnPedometerPaint();
-                                                         this.TryInvoke(method);
+                                                         this.TryInvoke(OnPedometerPaint);
                                                          for (int i = 0; i < 60; i++)
                                                          {
                                                              Thread.Sleep(1*1000);
@@ -343,9 +340,6 @@ namespace Elmefen.Steward.Windows
             }
             ThreadPool.QueueUserWorkItem(delegate(object _)
                                              {
-                                                 MethodInvoker method = null;
-                                                 MethodInvoker invoker = null;
-                                                 MethodInvoker invoker3 = null;
                                                  try
                                                  {
                                                      int i = 0;
@@ -353,36 +347,27 @@ namespace Elmefen.Steward.Windows
                                                      {
                                                          if (!XixSpe.Reset(Session.Pedometer.Handle, (byte) i))
                                                          {
-                                                             if (method == null)
-                                                                 method = delegate
-                                                                              {
-                                                                                  OnPedometerInvoke("OnPedometerResetError", "(018) 写入设备信息失败，请尝试重新插入设备");
-                                                                              };
-
-                                                             this.TryBeginInvoke(method);
+                                                             this.TryBeginInvoke(delegate
+                                                                 {
+                                                                     OnPedometerInvoke("OnPedometerResetError", "(018) 写入设备信息失败，请尝试重新插入设备");
+                                                                 });
                                                              Trace.WriteLine("         Pedometer Reset : Status = Unsuccessful (18:{0}).", i);
                                                              return;
                                                          }
                                                          i++;
                                                      }
-                                                     if (invoker == null)
-                                                         invoker = delegate
-                                                                       {
-                                                                           OnPedometerInvoke("OnPedometerReset");
-                                                                       };
-
-                                                     this.TryBeginInvoke(invoker);
+                                                     this.TryBeginInvoke(delegate
+                                                         {
+                                                             OnPedometerInvoke("OnPedometerReset");
+                                                         });
                                                      Trace.WriteLine("         Pedometer Reset : Status = Successful (0).");
                                                  }
                                                  catch (Exception exception)
                                                  {
-                                                     if (invoker3 == null)
-                                                         invoker3 = delegate
-                                                                        {
-                                                                            OnPedometerInvoke("OnPedometerResetError", "(019) 写入设备信息失败，请尝试重新插入设备");
-                                                                        };
-
-                                                     this.TryBeginInvoke(invoker3);
+                                                     this.TryBeginInvoke(delegate
+                                                         {
+                                                             OnPedometerInvoke("OnPedometerResetError", "(019) 写入设备信息失败，请尝试重新插入设备");
+                                                         });
                                                      Trace.WriteLine("         Pedometer Reset : {0}{1}.", exception.Message, exception.StackTrace);
                                                  }
                                                  finally
@@ -518,55 +503,26 @@ namespace Elmefen.Steward.Windows
                                ThreadPool.QueueUserWorkItem(delegate(object __)
                                                                 {
                                                                     int status = 0;
-                                                                    MethodInvoker method = null;
-                                                                    MethodInvoker invoker = null;
                                                                     while (synchronizer.ThreadState != System.Threading.ThreadState.Stopped)
                                                                     {
                                                                         if (status == 0)
                                                                         {
-                                                                            Invoke(
-                                                                                method ?? (method = delegate
-                                                                                                        {
-                                                                                                            NtfyMain.Icon =
-                                                                                                                Resources.SynchronizingA;
-                                                                                                        })
-                                                                            );
+                                                                            Invoke(new MethodInvoker(delegate { NtfyMain.Icon = Resources.SynchronizingA; }));
                                                                         }
                                                                         else
                                                                         {
-                                                                            Invoke(
-                                                                                invoker ?? (invoker = delegate
-                                                                                                          {
-                                                                                                              NtfyMain.Icon =
-                                                                                                                  Resources.
-                                                                                                                      SynchronizingB;
-                                                                                                          })
-                                                                            );
+                                                                            Invoke(new MethodInvoker(delegate { NtfyMain.Icon = Resources.SynchronizingB; }));
                                                                         }
                                                                         Thread.Sleep(1*1000);
                                                                         status ^= 1;
                                                                     }
-                                                                    Invoke(new MethodInvoker(delegate
-                                                                               {
-                                                                                   NtfyMain.Icon =
-                                                                                       Resources.Normal;
-                                                                               })
-                                                                    );
+                                                                    Invoke(new MethodInvoker(delegate { NtfyMain.Icon = Resources.Normal; }));
                                                                 }
                                );
                                if (_PedometerTerminationRequested)
                                {
                                    _PedometerTerminationRequested = false;
                                }
-                               MethodInvoker method2 = null;
-                               MethodInvoker invoker2 = null;
-                               MethodInvoker invoker3 = null;
-                               MethodInvoker invoker4 = null;
-                               MethodInvoker invoker5 = null;
-                               MethodInvoker invoker6 = null;
-                               MethodInvoker invoker7 = null;
-                               MethodInvoker invoker8 = null;
-                               MethodInvoker invoker9 = null;
                                try
                                {
                                    string response;
@@ -589,24 +545,20 @@ namespace Elmefen.Steward.Windows
                                    }
                                    if (!_PedometerTimeSynchronized)
                                    {
-                                       this.TryBeginInvoke(
-                                           method2 ?? (method2 = delegate
-                                                                     {
-                                                                         OnPedometerInvoke("OnPedometerSynchronizeError", "(082) 写入设备信息失败，请尝试重新插入设备");
-                                                                     })
-                                       );
+                                       this.TryBeginInvoke(delegate
+                                           {
+                                               OnPedometerInvoke("OnPedometerSynchronizeError", "(082) 写入设备信息失败，请尝试重新插入设备");
+                                           });
                                        Trace.WriteLine("   Pedometer Synchronize : Status = Unsuccessful (082).");
                                        return;
                                    }
                                    var selection = new byte[0x10];
                                    if (!XixSpe.GetData(Session.Pedometer.Handle, ref selection))
                                    {
-                                       this.TryBeginInvoke(
-                                           invoker2 ?? (invoker2 = delegate
-                                                                       {
-                                                                           OnPedometerInvoke("OnPedometerSynchronizeError", "(083) 读取设备数据失败，请尝试重新插入设备");
-                                                                       })
-                                       );
+                                       this.TryBeginInvoke(delegate
+                                           {
+                                               OnPedometerInvoke("OnPedometerSynchronizeError", "(083) 读取设备数据失败，请尝试重新插入设备");
+                                           });
                                        Trace.WriteLine("   Pedometer Synchronize : Status = Unsuccessful (083).");
                                        return;
                                    }
@@ -621,12 +573,10 @@ namespace Elmefen.Steward.Windows
                                    {
                                        if (_PedometerTerminationRequested)
                                        {
-                                           this.TryBeginInvoke(
-                                               invoker3 ?? (invoker3 = delegate
-                                                                           {
-                                                                               OnPedometerInvoke("OnPedometerSynchronizeError", "(084) 同步已取消");
-                                                                           })
-                                           );
+                                           this.TryBeginInvoke(delegate
+                                               {
+                                                   OnPedometerInvoke("OnPedometerSynchronizeError", "(084) 同步已取消");
+                                               });
                                            Trace.WriteLine("   Pedometer Synchronize : Status = Unsuccessful (084).");
                                            return;
                                        }
@@ -640,12 +590,10 @@ namespace Elmefen.Steward.Windows
                                        DateTime date = new DateTime();
                                        if (!XixSpe.GetData(Session.Pedometer.Handle, (byte) i, ref date, ref buffer2))
                                        {
-                                           this.TryBeginInvoke(
-                                               invoker4 ?? (invoker4 = delegate
-                                                                           {
-                                                                               OnPedometerInvoke("OnPedometerSynchronizeError", "(085) 读取设备信息失败，请尝试重新插入设备");
-                                                                           })
-                                           );
+                                           this.TryBeginInvoke(delegate
+                                               {
+                                                   OnPedometerInvoke("OnPedometerSynchronizeError", "(085) 读取设备信息失败，请尝试重新插入设备");
+                                               });
                                            Trace.WriteLine("   Pedometer Synchronize : Status = Unsuccessful (85:{0}).", i);
                                            return;
                                        }
@@ -673,12 +621,10 @@ namespace Elmefen.Steward.Windows
                                                var pedometerData = new Exercise();
                                                if (!XixSpe.GetExerciseA(Session.Pedometer.Handle, 0, pedometerData))
                                                {
-                                                   this.TryBeginInvoke(
-                                                       invoker5 ?? (invoker5 = delegate
-                                                                                   {
-                                                                                       OnPedometerInvoke("OnPedometerSynchronizeError", "(086) 读取设备信息失败，请尝试重新插入设备");
-                                                                                   })
-                                                   );
+                                                   this.TryBeginInvoke(delegate
+                                                       {
+                                                           OnPedometerInvoke("OnPedometerSynchronizeError", "(086) 读取设备信息失败，请尝试重新插入设备");
+                                                       });
                                                    Trace.WriteLine("   Pedometer Synchronize : Status = Unsuccessful (086).");
                                                    return;
                                                }
@@ -730,12 +676,10 @@ namespace Elmefen.Steward.Windows
                                                var pedometerData = new Exercise();
                                                if (!XixSpe.GetExerciseA(Session.Pedometer.Handle, 0, pedometerData))
                                                {
-                                                   this.TryBeginInvoke(
-                                                       invoker6 ?? (invoker6 = delegate
-                                                                                   {
-                                                                                       OnPedometerInvoke("OnPedometerSynchronizeError", "(086) 读取设备信息失败，请尝试重新插入设备");
-                                                                                   })
-                                                   );
+                                                   this.TryBeginInvoke(delegate
+                                                       {
+                                                           OnPedometerInvoke("OnPedometerSynchronizeError", "(086) 读取设备信息失败，请尝试重新插入设备");
+                                                       });
                                                    Trace.WriteLine("   Pedometer Synchronize : Status = Unsuccessful (086).");
                                                    return;
                                                }
@@ -786,12 +730,10 @@ namespace Elmefen.Steward.Windows
                                    data = (JObject) JsonConvert.DeserializeObject(response);
                                    if (Convert.ToInt32(((JValue) data["code"]).Value) != 0)
                                    {
-                                       this.TryBeginInvoke(
-                                           invoker7 ?? (invoker7 = delegate
-                                                                       {
-                                                                           OnPedometerInvoke("OnPedometerSynchronizeError", "(088) 同步数据失败，请稍后再次尝试");
-                                                                       })
-                                       );
+                                       this.TryBeginInvoke(delegate
+                                           {
+                                               OnPedometerInvoke("OnPedometerSynchronizeError", "(088) 同步数据失败，请稍后再次尝试");
+                                           });
                                        Trace.WriteLine("   Pedometer Synchronize : Status = Unsuccessful (088).");
                                        return;
                                    }
@@ -799,22 +741,18 @@ namespace Elmefen.Steward.Windows
                                    {
                                        XixSpe.Reset(Session.Pedometer.Handle, (byte) j);
                                    }
-                                   this.TryBeginInvoke(
-                                       invoker8 ?? (invoker8 = delegate
-                                                                   {
-                                                                       OnPedometerInvoke("OnPedometerSynchronized");
-                                                                   })
-                                   );
+                                   this.TryBeginInvoke(delegate
+                                       {
+                                           OnPedometerInvoke("OnPedometerSynchronized");
+                                       });
                                    Trace.WriteLine("   Pedometer Synchronize : Status = Successful (0).");
                                }
                                catch (Exception exception)
                                {
-                                   this.TryBeginInvoke(
-                                       invoker9 ?? (invoker9 = delegate
-                                                                   {
-                                                                       OnPedometerInvoke("OnPedometerSynchronizeError", "(089) 同步数据失败，请稍后再次尝试");
-                                                                   })
-                                   );
+                                   this.TryBeginInvoke(delegate
+                                       {
+                                           OnPedometerInvoke("OnPedometerSynchronizeError", "(089) 同步数据失败，请稍后再次尝试");
+                                       });
                                    Trace.WriteLine("   Pedometer Synchronize : {0}{1}.", exception.Message, exception.StackTrace);
                                }
                                finally
