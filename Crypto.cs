@@ -16,19 +16,19 @@ namespace Elmefen.Steward.Windows
         }
         public static String DecryptUserId(String s)
         {
-            List<String> e = DecryptUsersId(s);
-            if (e.Count == 0) return String.Empty;
-            return e[0];
+            List<String> ids = DecryptUsersId(s);
+            if (ids.Count == 0) return String.Empty;
+            return ids[0];
         }
         public static List<String> DecryptUsersId(String s)
         {
-            List<String> e = new List<String>();
-            foreach(var i in Encoding.UTF8.GetString(Convert.FromBase64String(s)).Split(','))
+            List<String> ids = new List<String>();
+            foreach(var id in Encoding.UTF8.GetString(Convert.FromBase64String(s)).Split(','))
             {
-                if (i.Length == 0) continue;
-                e.Add(i);
+                if (id.Length == 0) continue;
+                ids.Add(id);
             }
-            return e;
+            return ids;
         }
     }
 }

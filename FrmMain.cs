@@ -584,11 +584,11 @@ namespace Elmefen.Steward.Windows
                                        {
                                            continue;
                                        }
-                                       int precent = 6*i;
-                                       this.TryBeginInvoke(delegate { OnPedometerInvoke("OnPedometerSynchronizing", precent); });
-                                       var buffer2 = new byte[0xb40];
+                                       int percent = 6*i;
+                                       this.TryBeginInvoke(delegate { OnPedometerInvoke("OnPedometerSynchronizing", percent); });
+                                       var slotData = new byte[0xb40];
                                        DateTime date = new DateTime();
-                                       if (!XixSpe.GetData(Session.Pedometer.Handle, (byte) i, ref date, ref buffer2))
+                                       if (!XixSpe.GetData(Session.Pedometer.Handle, (byte) i, ref date, ref slotData))
                                        {
                                            this.TryBeginInvoke(delegate
                                                {
@@ -601,10 +601,9 @@ namespace Elmefen.Steward.Windows
                                        {
                                            Trace.WriteLine("   Pedometer Synchronize : Date = {0:yyyy-MM-dd}.", date);
                                            builder = new StringBuilder();
-                                           int flash;
-                                           for (flash = 0; flash < buffer2.Length; flash++)
+                                           for (int k = 0; k < slotData.Length; k++)
                                            {
-                                               builder.AppendFormat("{0:X2}", buffer2[flash]);
+                                               builder.AppendFormat("{0:X2}", slotData[k]);
                                            }
                                            int line = 0;
                                            for (int k = 0;
@@ -635,41 +634,40 @@ namespace Elmefen.Steward.Windows
                                            continue;
                                        }
                                        var dictionary = new SortedDictionary<DateTime, int>();
-                                       for (int index = 3; index + 0x11 < buffer2.Length; index += 0x15)
+                                       for (int index = 3; index + 0x11 < slotData.Length; index += 0x15)
                                        {
-                                           int intSec = (buffer2[index + 4] << 0x18) | (buffer2[index + 3] << 0x10) | (buffer2[index + 2] << 8) | buffer2[index + 1];
+                                           int intSec = (slotData[index + 4] << 0x18) | (slotData[index + 3] << 0x10) | (slotData[index + 2] << 8) | slotData[index + 1];
                                            Console.WriteLine(new DateTime(1970, 1, 1, 8, 0, 0).AddSeconds(intSec));
                                            var dt = new DateTime(0x7b2, 1, 1, 8, 0, 0).AddSeconds(intSec);
                                            if (dictionary.ContainsKey(dt))
                                            {
                                                continue;
                                            }
-                                           dictionary.Add(dt, (buffer2[index + 8] << 0x18) | (buffer2[index + 7] << 0x10) | (buffer2[index + 6] << 8) | buffer2[index + 5]);
+                                           dictionary.Add(dt, (slotData[index + 8] << 0x18) | (slotData[index + 7] << 0x10) | (slotData[index + 6] << 8) | slotData[index + 5]);
                                        }
                                        dictionary.Add(DateTime.MaxValue, 0);
-                                       DateTime minValue = DateTime.MinValue;
-                                       var buffer3 = new byte[0xb40];
+                                       DateTime day = DateTime.MinValue;
+                                       var dayData = new byte[0xb40];
                                        foreach (var entry in dictionary)
                                        {
-                                           if (minValue == DateTime.MinValue)
+                                           if (day == DateTime.MinValue)
                                            {
-                                               minValue = entry.Key.Date;
+                                               day = entry.Key.Date;
                                            }
                                            int offset = ((entry.Key.Hour*60) + entry.Key.Minute) << 1;
-                                           if (entry.Key.Date == minValue.Date)
+                                           if (entry.Key.Date == day.Date)
                                            {
-                                               buffer3[offset] = (byte) (entry.Value >> 8);
-                                               buffer3[offset + 1] = (byte) entry.Value;
+                                               dayData[offset] = (byte) (entry.Value >> 8);
+                                               dayData[offset + 1] = (byte) entry.Value;
                                                continue;
                                            }
                                            builder = new StringBuilder();
-                                           int extra;
-                                           for (extra = 0; extra < buffer3.Length; extra++)
+                                           for (int k = 0; k < dayData.Length; k++)
                                            {
-                                               builder.AppendFormat("{0:X2}", buffer3[extra]);
+                                               builder.AppendFormat("{0:X2}", dayData[k]);
                                            }
                                            var log = new JObject();
-                                           log.Add(new JProperty("Date", minValue.ToString("yyyy-MM-dd")));
+                                           log.Add(new JProperty("Date", day.ToString("yyyy-MM-dd")));
                                            log.Add(new JProperty("Data", builder.ToString()));
                                            if (i == 0)
                                            {
@@ -687,21 +685,21 @@ namespace Elmefen.Steward.Windows
                                                log.Add(new JProperty("Step", pedometerData.TotalSteps));
                                            }
                                            array.Add(log);
-                                           buffer3 = new byte[0xb40];
-                                           minValue = entry.Key.Date;
-                                           buffer3[offset] = (byte) (entry.Value >> 8);
-                                           buffer3[offset + 1] = (byte) entry.Value;
+                                           dayData = new byte[0xb40];
+                                           day = entry.Key.Date;
+                                           dayData[offset] = (byte) (entry.Value >> 8);
+                                           dayData[offset + 1] = (byte) entry.Value;
                                        }
                                    }
                                    while (Session.Cookie.Count == 0)
                                    {
                                        Thread.Sleep(1*200);
                                    }
-                                   var wr2 = (HttpWebRequest) WebRequest.Create(HttpDomainEx.Synchronize);
-                                   wr2.CookieContainer = Session.Cookie;
-                                   wr2.ContentType = "application/x-www-form-urlencoded";
-                                   wr2.Method = "Post";
-                                   wr2.Timeout = 30*1000;
+                                   var wr = (HttpWebRequest) WebRequest.Create(HttpDomainEx.Synchronize);
+                                   wr.CookieContainer = Session.Cookie;
+                                   wr.ContentType = "application/x-www-form-urlencoded";
+                                   wr.Method = "Post";
+                                   wr.Timeout = 30*1000;
                                    builder = new StringBuilder();
                                    builder.AppendFormat("log={0}&", array);
                                    builder.AppendFormat("syncTime={0:F0}&", (DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds);
@@ -709,13 +707,13 @@ namespace Elmefen.Steward.Windows
                                    builder.AppendFormat("UID={0}&", Session.User.Id);
                                    builder.AppendFormat("DID={0}", Session.Pedometer.Id);
                                    byte[] buffer = Encoding.ASCII.GetBytes(builder.ToString());
-                                   using (var bw = new BinaryWriter(wr2.GetRequestStream()))
+                                   using (var bw = new BinaryWriter(wr.GetRequestStream()))
                                    {
                                        bw.Write(buffer, 0, buffer.Length);
                                    }
-                                   using (var response2 = wr2.GetResponse())
+                                   using (var webResponse = wr.GetResponse())
                                    {
-                                       Stream stream = response2.GetResponseStream();
+                                       Stream stream = webResponse.GetResponseStream();
                                        if (stream == null)
                                        {
                                            Trace.WriteLine("   Pedometer Synchronize : Status = Unsuccessful (087).");
@@ -980,10 +978,10 @@ namespace Elmefen.Steward.Windows
                                                              break;
                                                          }
                                                      }
-                                                     catch (Exception exception2)
+                                                     catch (Exception exception)
                                                      {
                                                          this.TryBeginInvoke(delegate { OnPedometerInvoke("OnPedometerRegisterError", "(163) 注册设备失败，请尝试重新插入设备"); });
-                                                         Trace.WriteLine("    Pedometer Register : {0}{1}.", exception2.Message, exception2.StackTrace);
+                                                         Trace.WriteLine("    Pedometer Register : {0}{1}.", exception.Message, exception.StackTrace);
                                                          break;
                                                      }
                                                  }
@@ -1038,9 +1036,9 @@ namespace Elmefen.Steward.Windows
                                                              break;
                                                          }
                                                      }
-                                                     catch (Exception exception2)
+                                                     catch (Exception exception)
                                                      {
-                                                         Trace.WriteLine("    Pedometer Unregister : {0}{1}.", exception2.Message, exception2.StackTrace);
+                                                         Trace.WriteLine("    Pedometer Unregister : {0}{1}.", exception.Message, exception.StackTrace);
                                                      }
                                                  }
                                                  Session.Pedometer.IsRegistered = false;
@@ -1063,9 +1061,9 @@ namespace Elmefen.Steward.Windows
                     Trace.WriteLine("         Pedometer Paint : Battery = {0:P2}.", data.Battery);
                     int level = (int) Math.Floor((data.Battery*5));
                     int tag = 0x41 + Math.Min(4, level);
-                    string flash = String.Format("Battery{0}", (char) tag);
+                    string name = String.Format("Battery{0}", (char) tag);
                     TsslBattery.Text = Math.Min(1d, data.Battery).ToString("P0");
-                    TsslBattery.Image = (Image) Resources.ResourceManager.GetObject(flash);
+                    TsslBattery.Image = (Image) Resources.ResourceManager.GetObject(name);
                 }
                 else
                 {
