@@ -569,7 +569,7 @@ namespace Elmefen.Steward.Windows
                                    }
                                    Trace.WriteLine("   Pedometer Synchronize : Data = {0}.", builder);
                                    var array = new JArray();
-                                   for (int i = 0; i < 0x10; i++)
+                                   for (int i = 0; i < selection.Length; i++)
                                    {
                                        if (_PedometerTerminationRequested)
                                        {
@@ -610,7 +610,7 @@ namespace Elmefen.Steward.Windows
                                                 k < builder.Length;
                                                 k += 120)
                                            {
-                                               Trace.WriteLine("   Pedometer Synchronize : Data[{0:D2}] = {1}.", line++, builder.ToString((k), 120));
+                                               Trace.WriteLine("   Pedometer Synchronize : Data[{0:D2}] = {1}.", line++, builder.ToString(k, 120));
                                            }
                                            var log = new JObject();
                                            log.Add(new JProperty("Date", date.ToString("yyyy-MM-dd")));
@@ -636,14 +636,14 @@ namespace Elmefen.Steward.Windows
                                        var dictionary = new SortedDictionary<DateTime, int>();
                                        for (int index = 3; index + 0x11 < slotData.Length; index += 0x15)
                                        {
-                                           int intSec = (slotData[index + 4] << 0x18) | (slotData[index + 3] << 0x10) | (slotData[index + 2] << 8) | slotData[index + 1];
+                                           int intSec = (slotData[index + 4] << 24) | (slotData[index + 3] << 16) | (slotData[index + 2] << 8) | slotData[index + 1];
                                            Console.WriteLine(new DateTime(1970, 1, 1, 8, 0, 0).AddSeconds(intSec));
-                                           var dt = new DateTime(0x7b2, 1, 1, 8, 0, 0).AddSeconds(intSec);
+                                           var dt = new DateTime(1970, 1, 1, 8, 0, 0).AddSeconds(intSec);
                                            if (dictionary.ContainsKey(dt))
                                            {
                                                continue;
                                            }
-                                           dictionary.Add(dt, (slotData[index + 8] << 0x18) | (slotData[index + 7] << 0x10) | (slotData[index + 6] << 8) | slotData[index + 5]);
+                                           dictionary.Add(dt, (slotData[index + 8] << 24) | (slotData[index + 7] << 16) | (slotData[index + 6] << 8) | slotData[index + 5]);
                                        }
                                        dictionary.Add(DateTime.MaxValue, 0);
                                        DateTime day = DateTime.MinValue;
@@ -1002,7 +1002,7 @@ namespace Elmefen.Steward.Windows
                                                  {
                                                      Thread.Sleep(1*200);
                                                  }
-                                                 while (!(Session.Pedometer.Id == id))
+                                                 while (Session.Pedometer.Id != id)
                                                  {
                                                      try
                                                      {
@@ -1060,7 +1060,7 @@ namespace Elmefen.Steward.Windows
                 {
                     Trace.WriteLine("         Pedometer Paint : Battery = {0:P2}.", data.Battery);
                     int level = (int) Math.Floor((data.Battery*5));
-                    int tag = 0x41 + Math.Min(4, level);
+                    int tag = 'A' + Math.Min(4, level);
                     string name = String.Format("Battery{0}", (char) tag);
                     TsslBattery.Text = Math.Min(1d, data.Battery).ToString("P0");
                     TsslBattery.Image = (Image) Resources.ResourceManager.GetObject(name);
@@ -1190,8 +1190,7 @@ namespace Elmefen.Steward.Windows
             toolStripStatusLabel1.Text = "CopyRight © 2013 示例公司™ ( 微信客服: example-service )";
             toolStripStatusLabel1.TextAlign = ContentAlignment.MiddleLeft;
             TsslBattery.ImageScaling = ToolStripItemImageScaling.None;
-            var margin = new Padding(3, 3, 5, 2);
-            TsslBattery.Margin = margin;
+            TsslBattery.Margin = new Padding(3, 3, 5, 2);
             TsslBattery.Name = "TsslBattery";
             TsslBattery.Size = new Size(18, 25);
             TsslBattery.Text = @"--";
